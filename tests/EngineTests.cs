@@ -93,6 +93,20 @@ namespace IxdaZo.Tests
         }
 
         /// <summary>
+        /// Whether the engine logs "Engine closed" within 10 seconds
+        /// </summary>
+        private bool EngineClosed()
+        {
+            var watch = Stopwatch.StartNew();
+            while (!Log().Contains("Engine closed") && watch.Elapsed.TotalSeconds < 10)
+            {
+                Thread.Sleep(100);
+            }
+
+            return Log().Contains("Engine closed");
+        }
+
+        /// <summary>
         /// Kill PCFAXRX and wait until the engine has closed itself
         /// </summary>
         public void Dispose()
@@ -100,11 +114,7 @@ namespace IxdaZo.Tests
             if (rx != null && !rx.HasExited)
             {
                 rx.Kill();
-                var watch = Stopwatch.StartNew();
-                while (!Log().Contains("Engine closed") && watch.Elapsed.TotalSeconds < 10)
-                {
-                    Thread.Sleep(100);
-                }
+                EngineClosed();
             }
 
             fax?.Kill();
@@ -167,8 +177,7 @@ namespace IxdaZo.Tests
             Start();
             Pipe(o => o.Contains("4003"));
             rx.Kill();
-            Thread.Sleep(6000);
-            Assert.Contains("Engine closed", Log());
+            Assert.True(EngineClosed());
             WaitFor(device, o => o.Contains("connection closed"));
         }
 
