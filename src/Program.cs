@@ -361,7 +361,8 @@ namespace IxdaZo
         {
             try
             {
-                // create a new XML file
+                // create a new XML file, and the data folder that holds it
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 var declaration = new XDeclaration("1.0", "utf-8", "yes");
                 var document = new XDocument(declaration,
                     new XElement(ROOTS,
@@ -424,7 +425,7 @@ namespace IxdaZo
                     if (count > 2)
                     {
 
-                        SendMessage2UI(pipCom, "END2");
+                        pipCom.WriteValue("END2");
 
                         var path = Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -170,15 +170,49 @@ namespace IxdaZo.Tests
             }
         }
 
-        [Fact]
-        public void EngineClosesWhenPcfaxrxGoes()
+        /// <summary>
+        /// The engine closes and deletes the user's entries in RunningDevice.xml, creating the data folder where it is missing
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void EngineClosesWhenPcfaxrxGoes(bool dataFolder)
         {
-            Device();
-            Start();
-            Pipe(o => o.Contains("4003"));
-            rx.Kill();
-            Assert.True(EngineClosed());
-            WaitFor(device, o => o.Contains("connection closed"));
+            const string data = "/usr/share/PCFaxRx";
+            const string kept = data + ".kept";
+            if (Directory.Exists(data))
+            {
+                Directory.Move(data, kept);
+            }
+
+            try
+            {
+                if (dataFolder)
+                {
+                    Directory.CreateDirectory(data);
+                    File.WriteAllText(Path.Combine(data, "RunningDevice.xml"), "<Roots><Root UserName=\"" + Environment.UserName + "\"><Device /></Root></Roots>");
+                }
+
+                Device();
+                Start();
+                Pipe(o => o.Contains("4003"));
+                rx.Kill();
+                Assert.True(EngineClosed());
+                WaitFor(device, o => o.Contains("connection closed"));
+                Assert.DoesNotContain("<Device", File.ReadAllText(Path.Combine(data, "RunningDevice.xml")));
+            }
+            finally
+            {
+                if (Directory.Exists(data))
+                {
+                    Directory.Delete(data, true);
+                }
+
+                if (Directory.Exists(kept))
+                {
+                    Directory.Move(kept, data);
+                }
+            }
         }
 
         #endregion
