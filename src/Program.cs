@@ -152,7 +152,7 @@ namespace IxdaZo
         /// The reason for bool is 
         /// FaxJobCompletionEventStatus.Cancelled = 3, But if the printer loss connection, faxdatahander cannot be cancelled
         /// </summary>
-        private static bool pcfaxRecieceOFFFlg = false;
+        private static bool pcfaxRecieveOFFFlg = false;
 
         /// <summary>
         /// The flag to indicate whether it is the first time to excute job or not
@@ -270,7 +270,7 @@ namespace IxdaZo
                 }
 
 
-                pcfaxRecieceOFFFlg = needOff;
+                pcfaxRecieveOFFFlg = needOff;
 
 
                 //Setting Dialog open or not
@@ -308,7 +308,7 @@ namespace IxdaZo
             Thread.Sleep(2 * 1000);
             pcFaxjob = new PCFaxJob();
             pcFaxjob.FaxDataHandler += FaxDataHandler;
-            FaxSettinginit();
+            FaxSettingInit();
 
 
            
@@ -446,7 +446,7 @@ namespace IxdaZo
         /// <summary>
         /// Initialize parameter from Client process  
         /// </summary>
-        public static void FaxSettinginit()
+        public static void FaxSettingInit()
         {
             pcFaxjob.FaxSettingInfo().ReadOnly = false;
             pcFaxjob.FaxSettingInfo().ColorType = FaxColorType.Color;
@@ -481,7 +481,7 @@ namespace IxdaZo
             pcFaxjob.FaxSettingInfo().FaxFileType = saveType;
             pcFaxjob.FaxSettingInfo().FaxRXFolder = saveFolder;
             pcFaxjob.FaxSettingInfo().PcfaxSettingDiaOKFlg = pcfaxSettingDiaOKFlg;
-            pcFaxjob.FaxSettingInfo().PcfaxRecieveOFFFlg = pcfaxRecieceOFFFlg;
+            pcFaxjob.FaxSettingInfo().PcfaxRecieveOFFFlg = pcfaxRecieveOFFFlg;
             pcFaxjob.FaxSettingInfo().SettingDlgApplyFlg = settingDiaApplyFlg;
 
             var closeThread = new Thread(IsClose);
