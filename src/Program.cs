@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using System.Linq;
 using System.Xml.Linq;
 using System.Security.AccessControl;
 using System.Xml;
@@ -176,8 +175,7 @@ namespace IxdaZo
 
         static void Main(string[] args)
         {
-            var ids = Process.GetProcessesByName("PCFAXRX").ToList();
-            if (ids.Count == 0)
+            if (Process.GetProcessesByName("PCFAXRX").Length == 0)
             {
                 return;
             }
@@ -192,7 +190,7 @@ namespace IxdaZo
                 return;
             }
 
-            BRLog.Log.LogEnable = args[1] == "1" ? true : false;
+            BRLog.Log.LogEnable = args[1] == "1";
             BRLog.Log.CreateLog(args);
 
 
@@ -201,9 +199,7 @@ namespace IxdaZo
 
             pipCom = new PipeClient();
 
-            var res = pipCom.CreateWritePipe(args[0]);
-
-            if (!res)
+            if (!pipCom.CreateWritePipe(args[0]))
             {
                 BRLog.Log.Write("Create Pipe Faield");
                 return;
@@ -341,8 +337,7 @@ namespace IxdaZo
             }
             try
             {
-                var doc = XDocument.Load(path);
-                return doc;
+                return XDocument.Load(path);
             }
             catch (Exception)
             {
@@ -627,9 +622,7 @@ namespace IxdaZo
                 return;
             }
 
-            var code = info.ErrorMessage;
-
-            var errInfo = code.Split('_');
+            var errInfo = info.ErrorMessage.Split('_');
             var err = info.ErrorMessage;
 
             if (errInfo != null && errInfo.Length > 1 && errInfo[1] == 2000.ToString(CultureInfo.CurrentCulture))
@@ -762,9 +755,7 @@ namespace IxdaZo
             {
                 if (!usbConnect)
                 {
-                    var ip = pcFaxjob.FaxSettingInfo().IPAdress;
-
-                    SendMessage2UI(pipCom, ip);
+                    SendMessage2UI(pipCom, pcFaxjob.FaxSettingInfo().IPAdress);
                 }
             }
             else if (err == 2016.ToString(CultureInfo.CurrentCulture))
@@ -788,8 +779,7 @@ namespace IxdaZo
 
 
             #region error message
-            var d = errorMessage;
-            switch (d)
+            switch (errorMessage)
             {
                 case "2006":
                     {
@@ -1021,8 +1011,7 @@ namespace IxdaZo
             SendMessage2UI(pipe, info.RXFinishPageCount.ToString());
             info.RXFinishPageCount = 0;
 
-            var panel = info.RXPdfInt;
-            if (string.IsNullOrEmpty(panel.ToString()))
+            if (string.IsNullOrEmpty(info.RXPdfInt.ToString()))
             {
                 info.RXPdfInt = 0;
             }
@@ -1063,9 +1052,7 @@ namespace IxdaZo
         {
             try
             {
-                var dir = new DriveInfo(path);
-                long x = dir.AvailableFreeSpace;
-                if (x / (1024.0 * 1024.0) < 10)
+                if (new DriveInfo(path).AvailableFreeSpace / (1024.0 * 1024.0) < 10)
                 {
                     return false;
                 }
