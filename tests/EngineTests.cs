@@ -18,6 +18,13 @@ namespace IxdaZo.Tests
 
         private static readonly string Bin = Path.Combine(AppContext.BaseDirectory, "..");
 
+        /// <summary>
+        /// The engine's data folder under Mono; a test starts without it, and one found there is kept aside
+        /// </summary>
+        private const string DataFolder = "/usr/share/PCFaxRx";
+
+        private const string KeptDataFolder = DataFolder + ".kept";
+
         private readonly string temp = Directory.CreateTempSubdirectory("ixdazo").FullName;
 
         private readonly List<string> pipe = new List<string>();
@@ -27,6 +34,14 @@ namespace IxdaZo.Tests
         private Process rx;
 
         private Process fax;
+
+        public EngineTests()
+        {
+            if (Directory.Exists(DataFolder))
+            {
+                Directory.Move(DataFolder, KeptDataFolder);
+            }
+        }
 
         private static Process Launch(string program, IEnumerable<string> args, List<string> output, string temp)
         {
@@ -107,7 +122,7 @@ namespace IxdaZo.Tests
         }
 
         /// <summary>
-        /// Kill PCFAXRX and wait until the engine has closed itself
+        /// Kill PCFAXRX, wait until the engine has closed itself, and put back the data folder kept aside
         /// </summary>
         public void Dispose()
         {
@@ -120,6 +135,15 @@ namespace IxdaZo.Tests
             fax?.Kill();
             fax?.WaitForExit();
             Directory.Delete(temp, true);
+            if (Directory.Exists(DataFolder))
+            {
+                Directory.Delete(DataFolder, true);
+            }
+
+            if (Directory.Exists(KeptDataFolder))
+            {
+                Directory.Move(KeptDataFolder, DataFolder);
+            }
         }
 
         /// <summary>
@@ -178,41 +202,19 @@ namespace IxdaZo.Tests
         [InlineData(false)]
         public void EngineClosesWhenPcfaxrxGoes(bool dataFolder)
         {
-            const string data = "/usr/share/PCFaxRx";
-            const string kept = data + ".kept";
-            if (Directory.Exists(data))
+            if (dataFolder)
             {
-                Directory.Move(data, kept);
+                Directory.CreateDirectory(DataFolder);
+                File.WriteAllText(Path.Combine(DataFolder, "RunningDevice.xml"), "<Roots><Root UserName=\"" + Environment.UserName + "\"><Device /></Root></Roots>");
             }
 
-            try
-            {
-                if (dataFolder)
-                {
-                    Directory.CreateDirectory(data);
-                    File.WriteAllText(Path.Combine(data, "RunningDevice.xml"), "<Roots><Root UserName=\"" + Environment.UserName + "\"><Device /></Root></Roots>");
-                }
-
-                Device();
-                Start();
-                Pipe(o => o.Contains("4003"));
-                rx.Kill();
-                Assert.True(EngineClosed());
-                WaitFor(device, o => o.Contains("connection closed"));
-                Assert.DoesNotContain("<Device", File.ReadAllText(Path.Combine(data, "RunningDevice.xml")));
-            }
-            finally
-            {
-                if (Directory.Exists(data))
-                {
-                    Directory.Delete(data, true);
-                }
-
-                if (Directory.Exists(kept))
-                {
-                    Directory.Move(kept, data);
-                }
-            }
+            Device();
+            Start();
+            Pipe(o => o.Contains("4003"));
+            rx.Kill();
+            Assert.True(EngineClosed());
+            WaitFor(device, o => o.Contains("connection closed"));
+            Assert.DoesNotContain("<Device", File.ReadAllText(Path.Combine(DataFolder, "RunningDevice.xml")));
         }
 
         #endregion
@@ -321,30 +323,14 @@ namespace IxdaZo.Tests
         [Fact]
         public void Fax_GoesToSaveFolderOfUserSetting()
         {
-            const string settings = "/usr/share/PCFaxRx/UserSetting.xml";
-            var kept = File.Exists(settings) ? File.ReadAllText(settings) : null;
             var folder = Path.Combine(temp, "shared");
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(settings));
-                File.WriteAllText(settings, "<UserSetting><Share><User SaveFolder=\"" + folder + "\"/></Share></UserSetting>");
-                Device("--page", Page("1.pbm", 2, out _));
-                Start();
-                var lines = Pipe(o => o.Count >= 13);
-                Assert.Equal(folder, lines[12]);
-                Assert.True(File.Exists(Path.Combine(folder, lines[7])));
-            }
-            finally
-            {
-                if (kept == null)
-                {
-                    File.Delete(settings);
-                }
-                else
-                {
-                    File.WriteAllText(settings, kept);
-                }
-            }
+            Directory.CreateDirectory(DataFolder);
+            File.WriteAllText(Path.Combine(DataFolder, "UserSetting.xml"), "<UserSetting><Share><User SaveFolder=\"" + folder + "\"/></Share></UserSetting>");
+            Device("--page", Page("1.pbm", 2, out _));
+            Start();
+            var lines = Pipe(o => o.Count >= 13);
+            Assert.Equal(folder, lines[12]);
+            Assert.True(File.Exists(Path.Combine(folder, lines[7])));
         }
 
         #endregion
